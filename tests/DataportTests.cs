@@ -190,8 +190,9 @@ namespace DP.Tests
             using (var transaction = locker.BeginTransaction())
             {
                 new NpgsqlCommand("LOCK TABLE INVENTTABLE", locker, transaction).ExecuteNonQuery();
-                // script gives the program a terminal, so that Ctrl+C reaches it as Ctrl+C.
-                process = Start("script", "-qec \"stty cols 80 rows 24; mono '" + Exe + "' IMPORT " + folder + " " + target + " localhost\" /dev/null");
+                // script gives the program a terminal, so that Ctrl+C reaches it as Ctrl+C; exec leaves no shell
+                // between them that SIGINT would kill (dash, script's shell when SHELL is unset).
+                process = Start("script", "-qec \"stty cols 80 rows 24; exec mono '" + Exe + "' IMPORT " + folder + " " + target + " localhost\" /dev/null");
                 process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
                 waitFor("any key to abort");
