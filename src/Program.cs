@@ -174,7 +174,7 @@ namespace DP
                 dispatcherShutdownEvent = new ManualResetEvent(false);
                 // The Ctrl+C handler waits on this event, so it must be set only after the
                 // dispatcher loop has fully stopped.
-                dispatcher.ShutdownFinished += (param0, param1) => dispatcherShutdownEvent.Set();
+                dispatcher.ShutdownFinished += (sender, e) => dispatcherShutdownEvent.Set();
 
                 Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);
                 // Blocks this thread until Items_CollectionChanged or Console_CancelKeyPress shuts
