@@ -72,8 +72,7 @@ namespace DP
 
             if(direction == DataportDirection.Import)
             {
-                ConsoleColor oldColor;
-                oldColor = Console.ForegroundColor;
+                ConsoleColor oldColor = Console.ForegroundColor;
                 Console.ForegroundColor=ConsoleColor.Red;
                 Console.WriteLine("1. Import to Production is not Supported with this tool.");
                 Console.WriteLine("2. The import action truncates data in the table before importing.");
